@@ -30,6 +30,8 @@ def save_refresh_tokens(tokens):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
     def reply(self, status, body=None, headers=()):
         data = json.dumps(body).encode() if body is not None else b""
         self.send_response(status)
@@ -41,6 +43,7 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(data)
 
     def body(self):
+        # Read whole even when refused, so the connection is ready for the next request.
         return self.rfile.read(int(self.headers.get("Content-Length", 0)))
 
     def signed_in(self):
@@ -72,9 +75,9 @@ class Handler(BaseHTTPRequestHandler):
             self.reply(404, {"error": "not found"})
 
     def do_POST(self):
-        url = urlsplit(self.path)
+        url, body = urlsplit(self.path), self.body()
         if url.path == "/token":
-            form = {k: v[0] for k, v in parse_qs(self.body().decode()).items()}
+            form = {k: v[0] for k, v in parse_qs(body.decode()).items()}
             tokens = refresh_tokens()
             if form.get("grant_type") == "authorization_code" and \
                     codes.pop(form.get("code"), None) == (form.get("client_id"), form.get("redirect_uri")):
@@ -87,7 +90,7 @@ class Handler(BaseHTTPRequestHandler):
             else:
                 self.reply(400, {"error": "invalid_grant"})
         elif url.path == "/revoke":
-            token = parse_qs(self.body().decode()).get("token", [""])[0]
+            token = parse_qs(body.decode()).get("token", [""])[0]
             tokens = refresh_tokens()
             access_tokens.discard(token)
             save_refresh_tokens(tokens - {token})
@@ -96,14 +99,14 @@ class Handler(BaseHTTPRequestHandler):
             if not self.signed_in():
                 return
             upload_id = secrets.token_hex(8)
-            uploads[upload_id] = {"metadata": json.loads(self.body()), "data": bytearray()}
+            uploads[upload_id] = {"metadata": json.loads(body), "data": bytearray()}
             location = "http://127.0.0.1:%d%s?upload_id=%s" % (PORT, url.path, upload_id)
             self.reply(200, headers=[("Location", location)])
         else:
             self.reply(404, {"error": "not found"})
 
     def do_PUT(self):
-        upload_id = parse_qs(urlsplit(self.path).query).get("upload_id", [""])[0]
+        upload_id, body = parse_qs(urlsplit(self.path).query).get("upload_id", [""])[0], self.body()
         if upload_id not in uploads:
             return self.reply(404, {"error": "no such upload"})
         if not self.signed_in():
@@ -112,7 +115,7 @@ class Handler(BaseHTTPRequestHandler):
         first, total = self.headers["Content-Range"].split(" ")[1].split("/")
         if int(first.split("-")[0]) != len(upload["data"]):
             return self.reply(400, {"error": "piece out of order"})
-        upload["data"] += self.body()
+        upload["data"] += body
         if len(upload["data"]) < int(total):
             return self.reply(308, headers=[("Range", "bytes=0-%d" % (len(upload["data"]) - 1))])
         del uploads[upload_id]

@@ -183,6 +183,8 @@ namespace YouTubeOutput.Tests
         public bool WaitForFinish()
         {
             Assert.True(Finished.Task.Wait(TimeSpan.FromSeconds(60)), "the async output did not finish");
+            // The upload drops its library just after this, which the next test's sign-in must not race.
+            Thread.Sleep(200);
             return Finished.Task.Result;
         }
 
