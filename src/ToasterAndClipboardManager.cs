@@ -21,9 +21,14 @@ namespace YouTubeOutput
             get { return YouTubeUserSettings.ClipboardContentsSetting == YouTubeUserSettings.ClipboardContents.Embed; }
         }
 
+        static string ClipboardContent
+        {
+            get { return IsEmbed ? EmbedCode : UploadUrl; }
+        }
+
         public static void PutContentOnClipboard()
         {
-            Clipboard.SetText(IsEmbed ? EmbedCode : UploadUrl);
+            Clipboard.SetText(ClipboardContent);
         }
 
         /// <summary>
@@ -49,7 +54,7 @@ namespace YouTubeOutput
             var link = new LinkLabel { Text = Properties.Resources.TOASTER_LINK, Dock = DockStyle.Top };
             link.LinkClicked += delegate { Helpers.OpenBrowser(UploadUrl); };
             toaster.Controls.Add(link);
-            toaster.Controls.Add(new TextBox { Text = IsEmbed ? EmbedCode : UploadUrl, ReadOnly = true, Dock = DockStyle.Top });
+            toaster.Controls.Add(new TextBox { Text = ClipboardContent, ReadOnly = true, Dock = DockStyle.Top });
 
             Rectangle area = Screen.PrimaryScreen.WorkingArea;
             toaster.Location = new Point(area.Right - toaster.Width, area.Bottom - toaster.Height);

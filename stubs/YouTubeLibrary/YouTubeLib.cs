@@ -10,7 +10,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
-using System.Threading;
 using Newtonsoft.Json.Linq;
 
 namespace YouTubeLibrary
@@ -70,7 +69,7 @@ namespace YouTubeLibrary
 
         public void ExchangeCodeForToken(string code, string callbackUrl)
         {
-            JObject token = PostToken("grant_type", "authorization_code", "code", code, "redirect_uri", callbackUrl);
+            JObject token = PostForm("/token", "grant_type", "authorization_code", "code", code, "redirect_uri", callbackUrl);
             AccessToken = (string)token["access_token"];
             RefreshToken = (string)token["refresh_token"];
             IsAuthenticated = true;
@@ -96,7 +95,7 @@ namespace YouTubeLibrary
                 }
                 catch (AuthenticationFailedException)
                 {
-                    AccessToken = (string)PostToken("grant_type", "refresh_token", "refresh_token", refreshToken)["access_token"];
+                    AccessToken = (string)PostForm("/token", "grant_type", "refresh_token", "refresh_token", refreshToken)["access_token"];
                     GetChannels();
                 }
                 IsAuthenticated = true;
@@ -111,8 +110,7 @@ namespace YouTubeLibrary
         {
             try
             {
-                Client.PostAsync(Url("https://oauth2.googleapis.com", "/revoke"),
-                    new FormUrlEncodedContent(new Dictionary<string, string> { { "token", RefreshToken ?? string.Empty } })).Wait();
+                PostForm("/revoke", "token", RefreshToken);
             }
             catch (Exception)
             {
@@ -151,7 +149,6 @@ namespace YouTubeLibrary
             {
                 throw new ArgumentNullException("AccessToken", "The user is not authenticated.");
             }
-            _cancelRequested = false;
             try
             {
                 byte[] video = File.ReadAllBytes(path);
@@ -237,9 +234,10 @@ namespace YouTubeLibrary
             return form.ToString();
         }
 
-        JObject PostToken(params string[] pairs)
+        /// <summary>Posts a form with the client's credentials to Google's OAuth endpoint at path.</summary>
+        JObject PostForm(string path, params string[] pairs)
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, Url("https://oauth2.googleapis.com", "/token"))
+            var request = new HttpRequestMessage(HttpMethod.Post, Url("https://oauth2.googleapis.com", path))
             {
                 Content = new StringContent(Form(pairs.Concat(new[] { "client_id", _clientId, "client_secret", _clientSecret }).ToArray()),
                                             Encoding.ASCII, "application/x-www-form-urlencoded")
