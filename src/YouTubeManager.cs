@@ -338,7 +338,8 @@ namespace YouTubeOutput
 
         void UploadCompleted(YouTubeLibrary.YouTubeLib lib, Exception error, bool wasCancelled)
         {
-            bool success = error == null;
+            // A cancelled upload is not a success, so no stale URL from an earlier upload is reported.
+            bool success = error == null && !wasCancelled;
 
             if (success && !wasCancelled)
             {
@@ -376,7 +377,11 @@ namespace YouTubeOutput
 
             if (!success)
             {
-                TopMostMessageBox.Show(Properties.Resources.ERROR_UPLOAD_FAILED, Properties.Resources.ERROR_TITLE);
+                // A cancel was the user's choice, so like the cancel in BeginUpload it shows no error.
+                if (!wasCancelled)
+                {
+                    TopMostMessageBox.Show(Properties.Resources.ERROR_UPLOAD_FAILED, Properties.Resources.ERROR_TITLE);
+                }
                 UiDispatcher.Invoke(new Action(delegate()
                 {
                     FinishOutputProgress(false);
