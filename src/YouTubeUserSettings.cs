@@ -109,16 +109,16 @@ namespace YouTubeOutput
                                 break;
                             case "HDTag":
                                 // Only the value 1 means true, so 0, 2 or -1 all give false.
-                                ClipboardHDTag = int.Parse(settingsReader.GetAttribute("value")) == 1 ? true : false;
+                                ClipboardHDTag = int.Parse(settingsReader.GetAttribute("value")) == 1;
                                 break;
                             case "AutoplayTag":
-                                ClipboardAutoplayTag = int.Parse(settingsReader.GetAttribute("value")) == 1 ? true : false;
+                                ClipboardAutoplayTag = int.Parse(settingsReader.GetAttribute("value")) == 1;
                                 break;
                             case "LoopTag":
-                                ClipboardLoopTag = int.Parse(settingsReader.GetAttribute("value")) == 1 ? true : false;
+                                ClipboardLoopTag = int.Parse(settingsReader.GetAttribute("value")) == 1;
                                 break;
                             case "FullWindow":
-                                ClipboardFullWindow = int.Parse(settingsReader.GetAttribute("value")) == 1 ? true : false;
+                                ClipboardFullWindow = int.Parse(settingsReader.GetAttribute("value")) == 1;
                                 break;
                         }
                     }
@@ -174,21 +174,17 @@ namespace YouTubeOutput
                 xmlWriter.WriteAttributeString("value", AccessTokenExpiry.ToString());
                 xmlWriter.WriteEndElement();
 
-                int tempHDTag = ClipboardHDTag ? 1 : 0;
                 xmlWriter.WriteStartElement("HDTag");
-                xmlWriter.WriteAttributeString("value", tempHDTag.ToString());
+                xmlWriter.WriteAttributeString("value", (ClipboardHDTag ? 1 : 0).ToString());
                 xmlWriter.WriteEndElement();
-                int tempAutoplayTag = ClipboardAutoplayTag ? 1 : 0;
                 xmlWriter.WriteStartElement("AutoplayTag");
-                xmlWriter.WriteAttributeString("value", tempAutoplayTag.ToString());
+                xmlWriter.WriteAttributeString("value", (ClipboardAutoplayTag ? 1 : 0).ToString());
                 xmlWriter.WriteEndElement();
-                int tempLoopTag = ClipboardLoopTag ? 1 : 0;
                 xmlWriter.WriteStartElement("LoopTag");
-                xmlWriter.WriteAttributeString("value", tempLoopTag.ToString());
+                xmlWriter.WriteAttributeString("value", (ClipboardLoopTag ? 1 : 0).ToString());
                 xmlWriter.WriteEndElement();
-                int tempFullWindow = ClipboardFullWindow ? 1 : 0;
                 xmlWriter.WriteStartElement("FullWindow");
-                xmlWriter.WriteAttributeString("value", tempFullWindow.ToString());
+                xmlWriter.WriteAttributeString("value", (ClipboardFullWindow ? 1 : 0).ToString());
                 xmlWriter.WriteEndElement();
 
                 xmlWriter.WriteEndElement();
@@ -206,7 +202,7 @@ namespace YouTubeOutput
             if (!Directory.Exists(_settingsDirectory))
             {
                 // CreateDirectory also creates any missing parent directories.
-                Directory.CreateDirectory((_settingsDirectory + "\\"));
+                Directory.CreateDirectory(_settingsDirectory + "\\");
             }
         }
 
