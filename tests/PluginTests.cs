@@ -9,12 +9,12 @@ using YouTubeLibrary;
 
 namespace YouTubeOutput.Tests
 {
-    /// <summary>One test a job of the plug-in, through YouTubeManager and the forms as the program joins them.</summary>
-    public class JobTests
+    /// <summary>Sign-in, upload, cancel, errors and options, through YouTubeManager and the forms as the program joins them.</summary>
+    public class PluginTests
     {
         static readonly string Video = Fixture.MakeVideo(3);
 
-        public JobTests()
+        public PluginTests()
         {
             YouTubeUserSettings.ClipboardContentsSetting = YouTubeUserSettings.ClipboardContents.Url;
             YouTubeUserSettings.ClipboardHDTag = YouTubeUserSettings.ClipboardAutoplayTag = false;
