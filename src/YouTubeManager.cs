@@ -341,7 +341,7 @@ namespace YouTubeOutput
             // A cancelled upload is not a success, so no stale URL from an earlier upload is reported.
             bool success = error == null && !wasCancelled;
 
-            if (success && !wasCancelled)
+            if (success)
             {
                 try
                 {
